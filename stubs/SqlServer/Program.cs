@@ -451,7 +451,8 @@ namespace SqlServerStandIn
                     "\" = (SELECT v FROM __dbts) WHERE rowid = NEW.rowid; END";
                 using (SqliteCommand cmd = Conn().CreateCommand())
                 {
-                    cmd.CommandText = "CREATE TRIGGER \"ts_ins_" + table + "\" AFTER INSERT" + body + "; CREATE TRIGGER \"ts_upd_" + table + "\" AFTER UPDATE" + body;
+                    cmd.CommandText = "CREATE TRIGGER \"ts_ins_" + table + "\" AFTER INSERT" + body + "; CREATE TRIGGER \"ts_upd_" + table +
+                        "\" AFTER UPDATE" + body.Replace(" BEGIN", " WHEN NEW.\"" + c.Name + "\" IS OLD.\"" + c.Name + "\" BEGIN");
                     cmd.ExecuteNonQuery();
                 }
             }

@@ -23,6 +23,7 @@ namespace SqlServerStandIn
         public int Scale;
         public int Flags = 0x09; // nullable, updatability unknown
         public uint UserType;
+        public bool Fixed;
         public bool IsString { get { return Type == NVARCHAR; } }
 
         public Col(string name, byte type, int size)
@@ -170,6 +171,12 @@ namespace SqlServerStandIn
                 case BIGVARBIN: case BIGBINARY:
                     c.Size = r.UShort();
                     break;
+                case 0x30: case 0x34: case 0x38: case 0x7F: // fixed-length INT1, INT2, INT4, INT8
+                    return new Col(name, INTN, type == 0x30 ? 1 : type == 0x34 ? 2 : type == 0x38 ? 4 : 8) { Fixed = true };
+                case 0x32: return new Col(name, BITN, 1) { Fixed = true };
+                case 0x3B: case 0x3E: return new Col(name, FLTN, type == 0x3B ? 4 : 8) { Fixed = true };
+                case 0x3A: case 0x3D: return new Col(name, DATETIMN, type == 0x3A ? 4 : 8) { Fixed = true };
+                case 0x7A: case 0x3C: return new Col(name, MONEYN, type == 0x7A ? 4 : 8) { Fixed = true };
                 default:
                     throw new SqlError(8016, "The stand-in does not read TDS type 0x" + type.ToString("X2") + ".");
             }
@@ -200,7 +207,7 @@ namespace SqlServerStandIn
                 if (Type == BIGVARCHR || Type == BIGCHAR) return Encoding.Latin1.GetString(data);
                 return data;
             }
-            int len = r.Byte();
+            int len = Fixed ? Size : r.Byte();
             if (len == 0) return DBNull.Value;
             byte[] b = r.Bytes(len);
             switch (Type)

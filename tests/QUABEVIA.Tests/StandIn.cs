@@ -52,13 +52,14 @@ namespace QUABEVIA.Tests
             return conn;
         }
 
-        // Creates a database of a new name and runs the given T-SQL in it.
+        // Creates a database of a new name and runs the given T-SQL batches (split by GO lines) in it.
         public static string NewDatabase(string prefix, string sql)
         {
             string name = prefix + "_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             using (SqlConnection master = Open("master"))
                 new SqlCommand("CREATE DATABASE " + name, master).ExecuteNonQuery();
-            Run(name, sql);
+            foreach (string batch in sql.Split("\nGO"))
+                if (batch.Trim().Length > 0) Run(name, batch);
             return name;
         }
 

@@ -18,9 +18,9 @@ namespace QUABEVIA
         public PackagesWriter(string outputDirectory, PackageMap pkgmap)
         {
             PkgMap = pkgmap;
-            PackagesFile = new StreamWriter(outputDirectory + @"\packages.csv");
-            PackagesComputerIDsFile = new StreamWriter(outputDirectory + @"\packages_computer_ids.csv");
-            UnknownPackagesFile = new StreamWriter(outputDirectory + @"\unknown_packages.csv");
+            PackagesFile = new StreamWriter(Path.Combine(outputDirectory, "packages.csv"));
+            PackagesComputerIDsFile = new StreamWriter(Path.Combine(outputDirectory, "packages_computer_ids.csv"));
+            UnknownPackagesFile = new StreamWriter(Path.Combine(outputDirectory, "unknown_packages.csv"));
         }
 
         public long GetAffectedComputersCount()

@@ -29,9 +29,8 @@ namespace QUABEVIA
         public void Load(string appsFilenamePath, string appsComputerIDsFilename, bool moveAndTruncate, bool combineOldData)
         {
             // Parse our path/filename variables
-            int lastLocation = appsFilenamePath.LastIndexOf(@"\");
-            string appsFilePath = appsFilenamePath.Substring(0, lastLocation);
-            string appsFilenameShort = appsFilenamePath.Substring(lastLocation + 1);
+            string appsFilePath = System.IO.Path.GetDirectoryName(appsFilenamePath);
+            string appsFilenameShort = System.IO.Path.GetFileName(appsFilenamePath);
 
             if (combineOldData)
             {
@@ -250,7 +249,7 @@ FROM " + sourceTable + " WITH (TABLOCK)");
         protected void SaveUnaffectedAppUsage(string destTable, string sourceTable, string affectedCidsTable)
         {
             Execute(@"
-SELECT foo." + AppUsageColumns + @"
+SELECT src." + AppUsageColumns + @"
 INTO " + destTable + @"
 FROM " + sourceTable + @" src
 LEFT JOIN " + affectedCidsTable + @" AS foo

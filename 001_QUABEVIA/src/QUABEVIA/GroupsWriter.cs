@@ -14,7 +14,7 @@ namespace QUABEVIA
 
         public GroupsWriter(string outputDirectory)
         {
-            GroupsFile = new StreamWriter(outputDirectory + "\\groups.csv");
+            GroupsFile = new StreamWriter(Path.Combine(outputDirectory, "groups.csv"));
             this.DesiredGroups = new List<GroupSpec>();
             this.DesiredDynGroups = new List<GroupSpec>();
             this.DesiredStaticGroups = new List<GroupSpec>();

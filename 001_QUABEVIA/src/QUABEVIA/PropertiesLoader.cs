@@ -22,8 +22,7 @@ namespace QUABEVIA
 		}
 		public void Load( string propsFilename, string propsComputerIDsFilename )
 		{
-			int lastBackslashIndex = propsFilename.LastIndexOf('\\');
-			string path = propsFilename.Substring(0, lastBackslashIndex);
+			string path = System.IO.Path.GetDirectoryName(propsFilename);
 
 			LoadAffectedComputers(propsComputerIDsFilename, path);
 			DeleteOldPropertyValues( propsComputerIDsFilename, path );

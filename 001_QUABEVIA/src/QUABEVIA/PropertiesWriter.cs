@@ -14,8 +14,8 @@ namespace QUABEVIA
         public PropertiesWriter(string outputDirectory)
         {
             AffectedComputers = new Dictionary<long, List<long>>();
-            PropertiesFile = new StreamWriter(outputDirectory + "\\properties.csv");
-            PropertiesComputerIDsFile = new StreamWriter(outputDirectory + "\\properties_computer_ids.csv");
+            PropertiesFile = new StreamWriter(Path.Combine(outputDirectory, "properties.csv"));
+            PropertiesComputerIDsFile = new StreamWriter(Path.Combine(outputDirectory, "properties_computer_ids.csv"));
             this.isClosedFlag = false;
         }
 

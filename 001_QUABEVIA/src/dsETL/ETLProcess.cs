@@ -87,6 +87,7 @@ namespace QUABEVIA
 
             UpdateComputers();
             ExtractAndTransform();
+            LoadToKatamariDB();
 
             BESDatasource.UpdateLastSequence(LastSequence);
         }
@@ -520,8 +521,8 @@ namespace QUABEVIA
         {
             // Load Properties
             PropertiesLoader ptLoader = new PropertiesLoader(KatamariDBConnection);
-            ptLoader.Load(TempDir + "\\properties.csv",
-                TempDir + "\\properties_computer_ids.csv");
+            ptLoader.Load(System.IO.Path.Combine(TempDir, "properties.csv"),
+                System.IO.Path.Combine(TempDir, "properties_computer_ids.csv"));
         }
 
         //compute whether we recreate packages
@@ -531,18 +532,18 @@ namespace QUABEVIA
 
         // Load Packages
         PackagesLoader pkgLoader = new PackagesLoader(KatamariDBConnection);
-        pkgLoader.Load(TempDir + "\\packages.csv",
-            TempDir + "\\packages_computer_ids.csv",
-            TempDir + "\\unknown_packages.csv",
+        pkgLoader.Load(System.IO.Path.Combine(TempDir, "packages.csv"),
+            System.IO.Path.Combine(TempDir, "packages_computer_ids.csv"),
+            System.IO.Path.Combine(TempDir, "unknown_packages.csv"),
             affected);
 
         AppUsageLoader usage = new AppUsageLoader(KatamariDBConnection);
-        usage.Load(TempDir + "\\app_usage.csv",
-            TempDir + "\\app_usage_computer_ids.csv", affected, true);
+        usage.Load(System.IO.Path.Combine(TempDir, "app_usage.csv"),
+            System.IO.Path.Combine(TempDir, "app_usage_computer_ids.csv"), affected, true);
 
         // Load Groups
         GroupsLoader grouper = new GroupsLoader(KatamariDBConnection);
-        grouper.Load(TempDir + "\\groups.csv", FormatFilesDir + "\\Groups.xml",
+        grouper.Load(System.IO.Path.Combine(TempDir, "groups.csv"), System.IO.Path.Combine(FormatFilesDir, "Groups.xml"),
             DatasourceID);
 
         String x = String.Format("BES Load: {0} sec",

@@ -55,8 +55,7 @@ namespace QUABEVIA
             string unknownPkgsFilename,
             bool moveAndTruncate)
         {
-            int lastIndex = pkgsFilename.LastIndexOf('\\');
-            string path = pkgsFilename.Substring(0, lastIndex);
+            string path = System.IO.Path.GetDirectoryName(pkgsFilename);
 
             DropAffectedComputersTable();
             PopulateAffectedComputersTable(path);
@@ -125,11 +124,11 @@ namespace QUABEVIA
                 cp.WriteToServer(dataset.Tables[0]);
             }
 
-            Execute(@"INSERT INTO unknown_packages(name), unknown_packages(property_id)
+            Execute(@"INSERT INTO unknown_packages(name, property_id)
                     SELECT name, property_id
                     FROM (select * from tmp_unknown_packages
                     where name is not null) foo
-                    EXCEPT SELECT name FROM unknown_packages");
+                    WHERE name NOT IN (SELECT name FROM unknown_packages)");
 						Execute("DROP TABLE tmp_unknown_packages");
         }
 

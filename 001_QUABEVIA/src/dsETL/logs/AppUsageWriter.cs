@@ -24,8 +24,8 @@ namespace QUABEVIA
         ///	</summary>
         public AppUsageWriter(string outputDirectory)
         {
-            AppUsageFile = new StreamWriter(outputDirectory + "\\app_usage.csv");
-            AppUsageComputerIDsFile = new StreamWriter(outputDirectory + "\\app_usage_computer_ids.csv");
+            AppUsageFile = new StreamWriter(Path.Combine(outputDirectory, "app_usage.csv"));
+            AppUsageComputerIDsFile = new StreamWriter(Path.Combine(outputDirectory, "app_usage_computer_ids.csv"));
             AffectedComputers = new Dictionary<long, bool>();
 
             isClosedFlag = false;

@@ -27,7 +27,7 @@ namespace ETL {
                     dsID = Int32.Parse(args[0]);
 
                     SqlConnection dbconn = GetDBConnection(dbname, dbhost, sspi, username, password);
-                    ETLProcess process = new ETLProcess(dbconn, dsID, packagedir + "\\tmp", packagedir + "\\db\\FormatXML");
+                    ETLProcess process = new ETLProcess(dbconn, dsID, System.IO.Path.Combine(packagedir, "tmp"), System.IO.Path.Combine(packagedir, "db", "FormatXML"));
                     process.Run();
 
                 } catch (Exception e) {
