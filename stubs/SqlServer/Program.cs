@@ -369,7 +369,7 @@ namespace SqlServerStandIn
                 dbs.Drop(db);
                 w.Done(done, 1, 0);
             }
-            else if (Regex.IsMatch(s, @"^(alter\s+database|grant|deny|revoke|alter\s+index|set|reconfigure|checkpoint|dbcc|exec(ute)?\s+sp_configure|(create|alter|drop)\s+(assembly|function|procedure|proc|aggregate|type))\b", I))
+            else if (Regex.IsMatch(s, @"^(alter\s+database|grant|deny|revoke|alter\s+index|set|reconfigure|checkpoint|dbcc|declare|exec(ute)?\s+sp_configure|(create|alter|drop)\s+(assembly|function|procedure|proc|aggregate|type))\b", I))
                 w.Done(done, 1, 0);
             else if ((m = Regex.Match(s, @"^if\s+(not\s+)?exists\s*\(", I)).Success)
             {

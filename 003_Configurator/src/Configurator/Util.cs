@@ -603,7 +603,7 @@ namespace Configurator
             builder.DataSource = sender.server ?? "";
             if (!noDBName)
                 builder.InitialCatalog = sender.database ?? "";
-            builder.NetworkLibrary = "DBMSSOCN";
+            builder.DataSource = "tcp:" + builder.DataSource; // TCP/IP, as Network Library DBMSSOCN (not in Mono) asks
             builder.ConnectTimeout = 5;
             SqlConnection conn = new SqlConnection(builder.ConnectionString);
 

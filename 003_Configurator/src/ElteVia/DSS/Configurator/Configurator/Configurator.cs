@@ -14,6 +14,7 @@ using System.Data.SqlClient;
 using System.Configuration;
 using System.Data.Sql;
 using System.Net.Sockets;
+using IBM.TCM.Utils;
 
 namespace Configurator
 {

@@ -1,0 +1,1 @@
+-- Schema changes from 1.0 to 1.1: install.sql already creates the 1.1 schema; nothing to migrate here.

@@ -1,0 +1,1 @@
+-- Schema changes from 1.1 to 1.2: install.sql already creates the 1.2 schema; nothing to migrate here.

@@ -1,0 +1,27 @@
+using System.IO;
+using Xunit;
+
+namespace Configurator.Tests
+{
+    public class UpgradeTests
+    {
+        [Fact]
+        public void ReadsBothVersionsThenStopsWhereNoBackendServiceIsInstalled()
+        {
+            Host.Product.SetValue("Version", "1.1.0");
+            File.WriteAllText(Host.InstallPath + "\\rails\\version.txt", "1.2.0\n");
+            using (Dialogs dialogs = new Dialogs())
+            {
+                PostUpgrade form = new PostUpgrade();
+                form.Show();
+                Dialogs.Pump(delegate { return form.result != 1; }, 20);
+                Assert.Equal(2, form.result);
+                Assert.True(dialogs.Shown("Upgrade Failed!"));
+                form.Close();
+            }
+            string log = File.ReadAllText(Path.Combine(Host.InstallPath + "\\rails\\log", "PostUpgrade.log"));
+            Assert.Contains("Examining new product version", log);
+            Assert.Contains("Could not determine the user account being used for the service.", log);
+        }
+    }
+}
