@@ -147,7 +147,7 @@ public class UserDefinedFunctions
         }
         else
         {
-            return new SqlString(headUpper.Substring(0, idx) + ' ' + tailUpper);
+            return new SqlString(idx == 0 ? tailUpper : headUpper.Substring(0, idx) + ' ' + tailUpper);
         }
     }
 };

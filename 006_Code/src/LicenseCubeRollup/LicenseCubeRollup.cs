@@ -129,7 +129,7 @@ public struct SumDistinct:IBinarySerialize {
     }
     public void Merge(SumDistinct Group) {
         foreach (KeyValuePair<SqlInt64,SqlDouble> pair in Group.dict) {
-            this.dict[pair.Key] = pair.Value;
+            if (!this.dict.ContainsKey(pair.Key)) this.dict[pair.Key] = pair.Value;
         }
     }
     public SqlDouble Terminate() {
