@@ -10,7 +10,7 @@ using Microsoft.SqlServer.Server;
 
 namespace LicenseCubeRollupExample
 {
-    class Program
+    public class Program
     {
         static string usage = "Usage: LicenseCubeRollupExample commajoin <value>... | sumdistinct <id:value>... | " +
             "qsmatch <candidate> <abbreviation> | headtailmerge <head> <tail>   (NULL stands for a null value)";
@@ -76,7 +76,7 @@ namespace LicenseCubeRollupExample
         }
 
         // Writes an aggregate's state and reads it into a fresh instance.
-        static T Reread<T>(T aggregate) where T : IBinarySerialize, new()
+        public static T Reread<T>(T aggregate) where T : IBinarySerialize, new()
         {
             MemoryStream state = new MemoryStream();
             aggregate.Write(new BinaryWriter(state));

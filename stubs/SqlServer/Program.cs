@@ -291,11 +291,17 @@ namespace SqlServerStandIn
             }
             catch (Exception e)
             {
-                SqlError error = AsSqlError(e);
-                w.Error(error.Number, 16, error.Message);
-                w.Done(0xFD, 0x02, 0);
-                return error.Message;
+                return Fail(e, w, 0xFD);
             }
+        }
+
+        // Ends a request that failed with SQL Server's error token and a DONE that says so; returns the message.
+        static string Fail(Exception e, TdsWriter w, int doneToken)
+        {
+            SqlError error = AsSqlError(e);
+            w.Error(error.Number, 16, error.Message);
+            w.Done(doneToken, 0x02, 0);
+            return error.Message;
         }
 
         static SqlError AsSqlError(Exception e)
@@ -335,9 +341,7 @@ namespace SqlServerStandIn
             }
             catch (Exception e)
             {
-                SqlError error = AsSqlError(e);
-                w.Error(error.Number, 16, error.Message);
-                w.Done(0xFE, 0x02, 0);
+                Fail(e, w, 0xFE);
             }
         }
 
@@ -527,9 +531,7 @@ namespace SqlServerStandIn
             }
             catch (Exception e)
             {
-                SqlError error = AsSqlError(e);
-                w.Error(error.Number, 16, error.Message);
-                w.Done(0xFD, 0x02, 0);
+                Fail(e, w, 0xFD);
             }
         }
 

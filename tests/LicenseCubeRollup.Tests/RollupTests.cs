@@ -37,16 +37,6 @@ namespace LicenseCubeRollup.Tests
 
     public class AggregateTests
     {
-        static T Reread<T>(T aggregate) where T : IBinarySerialize, new()
-        {
-            MemoryStream state = new MemoryStream();
-            aggregate.Write(new BinaryWriter(state));
-            state.Position = 0;
-            T fresh = new T();
-            fresh.Read(new BinaryReader(state));
-            return fresh;
-        }
-
         [Fact]
         public void CommaJoinIsNullWhenEmptyAndWritesAtMost4000Characters()
         {
@@ -55,7 +45,7 @@ namespace LicenseCubeRollup.Tests
             Assert.True(join.Terminate().IsNull);
             join.Accumulate(new SqlString(new string('x', 5000)));
             Assert.Equal(5000, join.Terminate().Value.Length);
-            Assert.Equal(3998, Reread(join).Terminate().Value.Length);
+            Assert.Equal(3998, LicenseCubeRollupExample.Program.Reread(join).Terminate().Value.Length);
         }
 
         [Fact]
@@ -69,7 +59,7 @@ namespace LicenseCubeRollup.Tests
             sum.Accumulate(IDValuePair.Null);
             sum.Accumulate(UserDefinedFunctions.MakeIDValuePair(2, 0.25));
             Assert.Equal(2.75, sum.Terminate().Value);
-            Assert.Equal(2.75, Reread(sum).Terminate().Value);
+            Assert.Equal(2.75, LicenseCubeRollupExample.Program.Reread(sum).Terminate().Value);
         }
     }
 
