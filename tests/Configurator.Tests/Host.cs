@@ -19,6 +19,7 @@ namespace Configurator.Tests
     public static class Host
     {
         public static readonly string InstallPath;
+        public static readonly string Repository;
         private static string address;
 
         static Host()
@@ -29,6 +30,8 @@ namespace Configurator.Tests
             Directory.CreateDirectory(InstallPath);
             Product.SetValue("Root Directory", InstallPath);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion").SetValue("ProductName", "Windows Server 2008 R2 Enterprise");
+            Repository = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(Repository, "stubs"))) Repository = Path.GetDirectoryName(Repository);
         }
 
         public static RegistryKey Product
@@ -47,9 +50,7 @@ namespace Configurator.Tests
                     probe.Start();
                     int port = ((IPEndPoint)probe.LocalEndpoint).Port;
                     probe.Stop();
-                    string dir = AppDomain.CurrentDomain.BaseDirectory;
-                    while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
-                    Process server = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll") + "\" " + port + " \"" + Path.Combine(Path.GetTempPath(), "sua-standin-" + port) + "\"") { UseShellExecute = false });
+                    Process server = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(Repository, "stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll") + "\" " + port + " \"" + Path.Combine(Path.GetTempPath(), "sua-standin-" + port) + "\"") { UseShellExecute = false });
                     AppDomain.CurrentDomain.DomainUnload += delegate { server.Kill(); };
                     for (int i = 0; i < 100; i++)
                     {

@@ -9,7 +9,9 @@ namespace Configurator.Tests
         public void ReadsBothVersionsThenStopsWhereNoBackendServiceIsInstalled()
         {
             Host.Product.SetValue("Version", "1.1.0");
-            File.WriteAllText(Host.InstallPath + "\\rails\\version.txt", "1.2.0\n");
+            string version = Path.Combine(Host.Repository, "rails", "version.txt");
+            File.Copy(version, Host.InstallPath + "\\rails\\version.txt", true);
+            Assert.Equal(File.ReadAllText(version).Trim() + ".0", Program.getMyVersion());
             using (Dialogs dialogs = new Dialogs())
             {
                 PostUpgrade form = new PostUpgrade();
