@@ -102,10 +102,11 @@ namespace Configurator.Tests
 
         void Close()
         {
-            foreach (Form form in new List<Form>(Application.OpenForms.Count > 0 ? ToList(Application.OpenForms) : new List<Form>()))
+            foreach (Form form in ToList(Application.OpenForms))
             {
-                if (form.GetType().Name != "MessageBoxForm" || Captions.Contains(form.Text + "#" + form.GetHashCode())) continue;
-                Captions.Add(form.Text + "#" + form.GetHashCode());
+                string caption = form.Text + "#" + form.GetHashCode();
+                if (form.GetType().Name != "MessageBoxForm" || Captions.Contains(caption)) continue;
+                Captions.Add(caption);
                 form.BeginInvoke(new MethodInvoker(form.Close));
             }
         }
