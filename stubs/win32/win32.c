@@ -51,8 +51,6 @@ int32_t LookupAccountName(const char *system, const char *account, uint8_t *sid,
     return 1;
 }
 
-void FreeSid(void *sid) { }
-
 uint32_t LsaOpenPolicy(void *systemName, void *attributes, int32_t access, intptr_t *policy)
 {
     *policy = 1;

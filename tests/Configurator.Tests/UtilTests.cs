@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Data.SqlClient;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Configurator.Tests
@@ -67,6 +68,14 @@ namespace Configurator.Tests
             page.server = Host.Address + " ";
             Assert.True(Util.testSqlConnection(page, true, out err));
             Assert.Equal(Host.Address, page.server);
+        }
+
+        [Fact]
+        public void ExecCmdWaitsOutACommandThatWritesMoreThanAPipeHolds()
+        {
+            Task<int> run = Task.Run(() => Util.execCmd("/bin/sh", "-c \"head -c 200000 /dev/zero; head -c 200000 /dev/zero >&2; exit 3\""));
+            Assert.True(run.Wait(30000));
+            Assert.Equal(3, run.Result);
         }
 
         [Fact]

@@ -386,8 +386,8 @@ namespace Configurator
                             "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         animate = true;
                     }
-                    reauth.beginImpersonation();
                 }
+                reauth.beginImpersonation();
             }
 
             logger.log(logLvls.Info, "Recording version of new Software Usage Analysis DB schema");

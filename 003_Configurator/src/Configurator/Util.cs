@@ -112,6 +112,8 @@ namespace Configurator
         {
             Process proc;
             Util.execCmd(cmd, args, out proc, null);
+            proc.BeginOutputReadLine();
+            proc.BeginErrorReadLine();
             proc.WaitForExit(15 * 60 * 1000);
             return proc.ExitCode;
         }
@@ -288,7 +290,7 @@ namespace Configurator
                     status = grantLSARight(ref pSID, "SeBatchLogonRight");
                 }
 
-                FreeSid(pSID);
+                Marshal.FreeHGlobal(pSID);
                 return status & ((1L << 16) - 1);
             }
             catch
