@@ -72,6 +72,8 @@ namespace LicenseCubeRollup.Tests
             Assert.Equal(0.896875, UserDefinedFunctions.QSMatch("Microsoft Office", "off").Value, 6);
             Assert.Equal(0.0, UserDefinedFunctions.QSMatch("Microsoft Office", "z").Value);
             Assert.Equal(0.9, UserDefinedFunctions.QSMatch("Microsoft Office", "").Value);
+            Assert.Equal(0.0, UserDefinedFunctions.QSMatch("Nullsoft Winamp", SqlString.Null).Value);
+            Assert.Equal(0.0, UserDefinedFunctions.QSMatch(SqlString.Null, "nu").Value);
         }
 
         [Fact]

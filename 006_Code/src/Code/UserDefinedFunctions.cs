@@ -15,6 +15,9 @@ public class UserDefinedFunctions
     [SqlFunction]
     public static SqlDouble QSMatch(SqlString candidateString, SqlString abbreviationString)
     {
+        if (candidateString.IsNull || abbreviationString.IsNull)
+            return 0;
+
         // Preprocess for case-sensitivity..
         string candidate = candidateString.ToString().ToUpper();
         string abbreviation = abbreviationString.ToString().ToUpper();
