@@ -127,6 +127,13 @@ SelectedComputerList=""|2|9|')");
         }
 
         [Fact]
+        public void FailsWithANonNumericDatasourceID()
+        {
+            Assert.StartsWith("Unhandled exception encountered in ETL.exe", Programs.Run("ETL", "one", "db", "root", StandIn.Address));
+            Assert.Equal(1, Programs.ExitCode);
+        }
+
+        [Fact]
         public void PrintsUsageWithTooFewArguments()
         {
             Assert.StartsWith("Usage: ETL.exe <datasource ID>", Programs.Run("ETL", "1", "db", "root"));

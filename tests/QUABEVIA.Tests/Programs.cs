@@ -7,9 +7,11 @@ using Xunit;
 
 namespace QUABEVIA.Tests
 {
-    // Runs a program of the solution through its own Main and returns what it printed.
+    // Runs a program of the solution through its own Main and returns what it printed; ExitCode holds the exit code it set.
     public static class Programs
     {
+        public static int ExitCode;
+
         public static string Run(string assembly, params string[] args)
         {
             TextWriter console = Console.Out;
@@ -22,6 +24,8 @@ namespace QUABEVIA.Tests
             finally
             {
                 Console.SetOut(console);
+                ExitCode = Environment.ExitCode;
+                Environment.ExitCode = 0;
             }
             return output.ToString();
         }

@@ -34,6 +34,7 @@ namespace ETL {
                     System.Console.WriteLine("Unhandled exception encountered in ETL.exe");
                     Console.WriteLine(e.Message);
                     Console.WriteLine(e.StackTrace);
+                    Environment.ExitCode = 1;
                 }
             }
 
