@@ -38,8 +38,8 @@ namespace QUABEVIA
         public int DBVersion;
         private SqlConnection DBConnection;
 
-        const int DBVERSION_BESREPORTING6 = 6;
-        const int DBVERSION_BESREPORTING7 = 7;
+        internal const int DBVERSION_BESREPORTING6 = 6;
+        internal const int DBVERSION_BESREPORTING7 = 7;
 
         public BESDB(SqlConnection dbConnection)
         {

@@ -26,9 +26,9 @@ namespace QUABEVIA
             }
         }
 
-        public bool ContainsKey(long BESCompuerID)
+        public bool ContainsKey(long BESComputerID)
         {
-            return map.ContainsKey(BESCompuerID);
+            return map.ContainsKey(BESComputerID);
         }
 
         public static ComputerIDMap ReadFromDatabase(SqlConnection dbconn, int datasourceID)

@@ -31,7 +31,7 @@ namespace QUABEVIA
         public void UpdateLastSequence(string newLastSequence)
         {
             SqlCommand command = new SqlCommand("UPDATE datasources SET last_sequence = @last_sequence WHERE id=" + ID, DBConnection);
-            command.Parameters.AddWithValue("@last_sequence", (object)newLastSequence ?? "");
+            command.Parameters.AddWithValue("@last_sequence", newLastSequence ?? "");
             command.ExecuteNonQuery();
             LastSequence = newLastSequence;
         }

@@ -305,7 +305,7 @@ namespace QUABEVIA
             Stopwatch databaseTimer = new Stopwatch();
             Stopwatch transformTimer = new Stopwatch();
             Stopwatch stopWatch = new Stopwatch();
-            int counterX = 0;
+            int counter = 0;
 
             stopWatch.Start();
             databaseTimer.Start();
@@ -316,21 +316,21 @@ namespace QUABEVIA
                 int analysisID = rdr.GetInt32(analysis_ids);
                 int propertyID = rdr.GetInt32(property_ids);
                 string value = rdr.GetString(results_texts);
-                bool isError = rdr.GetByte(is_errors) != 0 ? true : false;
+                bool isError = rdr.GetByte(is_errors) != 0;
 
                 databaseTimer.Stop();
                 transformTimer.Start();
                 transform.transformAndWrite(bigfixComputerID, siteID, analysisID,
                     propertyID, value, isError);
                 transformTimer.Stop();
-                counterX++;
-                if (counterX == 10000)
+                counter++;
+                if (counter == 10000)
                 {
                     Console.WriteLine(String.Format("Current rate: {0} rows/sec",
-                        (counterX * 1000.0) / stopWatch.ElapsedMilliseconds));
+                        (counter * 1000.0) / stopWatch.ElapsedMilliseconds));
                     stopWatch.Reset();
                     stopWatch.Start();
-                    counterX = 0;
+                    counter = 0;
                 }
 
                 databaseTimer.Start();
@@ -349,9 +349,8 @@ namespace QUABEVIA
         AppWriter.Finish();
 
         long total = totalStopwatch.ElapsedMilliseconds;
-        String x = String.Format("BES extract-transform total: {0} sec",
-            (total) / 1000.0);
-        Console.WriteLine(x);
+        Console.WriteLine(String.Format("BES extract-transform total: {0} sec",
+            (total) / 1000.0));
     }
 
 		///	<summary>
@@ -394,7 +393,7 @@ namespace QUABEVIA
                 Stopwatch databaseTimer = new Stopwatch();
                 Stopwatch transformTimer = new Stopwatch();
                 Stopwatch stopWatch = new Stopwatch();
-                int counterX = 0;
+                int counter = 0;
 
                 stopWatch.Start();
                 databaseTimer.Start();
@@ -413,14 +412,14 @@ namespace QUABEVIA
                     }
 
                     transformTimer.Stop();
-                    counterX++;
-                    if (counterX == 10000)
+                    counter++;
+                    if (counter == 10000)
                     {
                         Console.WriteLine(String.Format("Current rate: {0} rows/sec",
-                            (counterX * 1000.0) / stopWatch.ElapsedMilliseconds));
+                            (counter * 1000.0) / stopWatch.ElapsedMilliseconds));
                         stopWatch.Reset();
                         stopWatch.Start();
-                        counterX = 0;
+                        counter = 0;
                     }
 
                     databaseTimer.Start();
@@ -447,7 +446,7 @@ namespace QUABEVIA
                 Stopwatch databaseTimer = new Stopwatch();
                 Stopwatch transformTimer = new Stopwatch();
                 Stopwatch stopWatch = new Stopwatch();
-                int counterX = 0;
+                int counter = 0;
 
                 stopWatch.Start();
                 databaseTimer.Start();
@@ -479,14 +478,14 @@ namespace QUABEVIA
                         }
                     }
                     transformTimer.Stop();
-                    counterX++;
-                    if (counterX == 10000)
+                    counter++;
+                    if (counter == 10000)
                     {
                         Console.WriteLine(String.Format("Current rate: {0} rows/sec",
-                            (counterX * 1000.0) / stopWatch.ElapsedMilliseconds));
+                            (counter * 1000.0) / stopWatch.ElapsedMilliseconds));
                         stopWatch.Reset();
                         stopWatch.Start();
-                        counterX = 0;
+                        counter = 0;
                     }
 
                     databaseTimer.Start();
@@ -503,9 +502,8 @@ namespace QUABEVIA
         writer.Finish();
 
         long total = totalStopwatch.ElapsedMilliseconds;
-        String x = String.Format("BES extract-transform: {0} sec",
-            (total) / 1000.0);
-        Console.WriteLine(x);
+        Console.WriteLine(String.Format("BES extract-transform: {0} sec",
+            (total) / 1000.0));
     }
 
     ///	<summary>
@@ -526,8 +524,7 @@ namespace QUABEVIA
         }
 
         //compute whether we recreate packages
-        bool affected = PkgWriter.GetAffectedComputersCount() > (n / 2)
-            ? true : false;
+        bool affected = PkgWriter.GetAffectedComputersCount() > (n / 2);
 
 
         // Load Packages
@@ -546,9 +543,8 @@ namespace QUABEVIA
         grouper.Load(System.IO.Path.Combine(TempDir, "groups.csv"), System.IO.Path.Combine(FormatFilesDir, "Groups.xml"),
             DatasourceID);
 
-        String x = String.Format("BES Load: {0} sec",
-            (totalStopwatch.ElapsedMilliseconds) / 1000.0);
-        Console.WriteLine(x);
+        Console.WriteLine(String.Format("BES Load: {0} sec",
+            (totalStopwatch.ElapsedMilliseconds) / 1000.0));
     }
 
         ///	<summary>
@@ -560,7 +556,7 @@ namespace QUABEVIA
             while (rdr.Read())
             {
                 int siteID = (int)(long)rdr["site_id"];
-                int analysisID = dbVersion == 6 ? 0 : (int)(long)rdr["analysis_id"];
+                int analysisID = dbVersion == BESDB.DBVERSION_BESREPORTING6 ? 0 : (int)(long)rdr["analysis_id"];
                 int propertyID = (int)(long)rdr["property_id"];
                 bool req_etl = (bool)rdr["requires_full_etl"];
 

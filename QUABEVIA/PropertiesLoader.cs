@@ -59,7 +59,7 @@ FROM " + affectedComputersTable + @" AS foo
 WHERE computers.id = foo.computer_id");
 		}
 
-		protected void DeleteOldPropertyValues( string cidFilename, string fmtFilename )
+		protected void DeleteOldPropertyValues( string cidFilename, string path )
 		{
 			Execute(@"
 DELETE FROM computer_properties WITH (TABLOCK)

@@ -11,8 +11,7 @@ namespace QUABEVIA
 
         public static string[] SplitPropertyValues(string input)
         {
-            string in_tmp = input.ToString();
-            string[] lines = in_tmp.Split(new char[] { '\n' });
+            string[] lines = input.Split(new char[] { '\n' });
             // Chop off the last element if it came from a trailing newline.
             if (lines.Length != 0 && lines[lines.Length - 1] == string.Empty)
             {
@@ -53,7 +52,7 @@ namespace QUABEVIA
             if (interval[nextPosition] == '-')
                 return false;
 
-            seconds += (int.Parse(interval.Substring(nextPosition + 0, 2)) * 3600 +
+            seconds += (int.Parse(interval.Substring(nextPosition, 2)) * 3600 +
                                 int.Parse(interval.Substring(nextPosition + 3, 2)) * 60 +
                                 int.Parse(interval.Substring(nextPosition + 6, 2)));
 
