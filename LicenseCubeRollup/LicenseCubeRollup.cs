@@ -136,7 +136,7 @@ public struct SumDistinct:IBinarySerialize {
         if (this.dict.Count == 0) {
             return SqlDouble.Null;
         }
-        SqlDouble sum = (SqlDouble)0;
+        SqlDouble sum = 0;
         foreach (KeyValuePair<SqlInt64,SqlDouble> pair in this.dict) {
             sum += pair.Value;
         }
@@ -148,7 +148,7 @@ public struct SumDistinct:IBinarySerialize {
         for (Int32 i = 0; i < count; i++) {
             Int64 id = r.ReadInt64();
             Double value = r.ReadDouble();
-            this.dict[id] = (SqlDouble)value;
+            this.dict[id] = value;
         }
     }
 

@@ -179,8 +179,7 @@ public struct IDValuePair : INullable, IBinarySerialize
     {
         get
         {
-            IDValuePair ret = new IDValuePair();
-            return ret;
+            return new IDValuePair();
         }
     }
 
