@@ -65,8 +65,7 @@ namespace Configurator
 
             public override void log(logLvls levels, string message)
             {
-                string remu = sanitize(message);
-                base.log(levels, remu);
+                base.log(levels, sanitize(message));
             }
 
             protected override string sanitize(string msg)
@@ -170,10 +169,10 @@ namespace Configurator
 
             foreach (DataRow row in SqlDataSourceEnumerator.Instance.GetDataSources().Rows)
             {
-                string ses = row["InstanceName"].ToString();
-                string dlimit = (ses.Length > 0) ? "\\" + ses : "";
+                string instanceName = row["InstanceName"].ToString();
+                string instanceSuffix = (instanceName.Length > 0) ? "\\" + instanceName : "";
 
-                serverList.Add(row["ServerName"].ToString() + dlimit);
+                serverList.Add(row["ServerName"].ToString() + instanceSuffix);
             }
 
             serverList.Sort();
@@ -241,8 +240,7 @@ namespace Configurator
         private void possiblyRestrictRegistryKey(RegistryKey regKey)
         {
             //make sure permissions are right
-            Object o = null;
-            o = regKey.GetValue("Database Config");
+            Object o = regKey.GetValue("Database Config");
             if (o == null)
             {
                 try
@@ -656,7 +654,7 @@ namespace Configurator
 
 
             string freshDBerr;
-            string dropUserErrMsg;
+            string grantUserMsg;
             string createUserErrMsg;
 
             try
@@ -702,8 +700,8 @@ namespace Configurator
             {
                 try
                 {
-                    dropUserErrMsg = "Granting SQL permissions to user " + (SAMDBSettings.sspi ? NTDomain.Text + "\\" + NTUsername.Text : SAMDBSettings.username);
-                    ServicesProgress.AppendText(dropUserErrMsg + "...");
+                    grantUserMsg = "Granting SQL permissions to user " + (SAMDBSettings.sspi ? NTDomain.Text + "\\" + NTUsername.Text : SAMDBSettings.username);
+                    ServicesProgress.AppendText(grantUserMsg + "...");
 
                     Util.runSQL("GRANT VIEW SERVER STATE TO " + quoteName(SAMDBSettings.sspi?(NTDomain.Text + "\\" + NTUsername.Text):SAMDBSettings.username), sqlConn);
 
@@ -846,19 +844,19 @@ namespace Configurator
             bool serverRunnin = false;
             for (int i = 0; i < Program.NUM_MONGREL_THREADS; i++)
             {
-                string stopme = "ElteVia DSS Backend " + i;
-                if (Util.doesServiceExist(scExe, railsroot, stopme))
+                string serviceName = "ElteVia DSS Backend " + i;
+                if (Util.doesServiceExist(scExe, railsroot, serviceName))
                 {
-                    runCmd("Stopping existing " + stopme, scExe, "stop \"" + stopme + "\"");
-                    runCmd("Uninstalling existing " + stopme, scExe, "delete \"" + stopme + "\"");
-                    waitForServiceDeletion(stopme, SERVICE_DELETION_MAX_WAIT);
+                    runCmd("Stopping existing " + serviceName, scExe, "stop \"" + serviceName + "\"");
+                    runCmd("Uninstalling existing " + serviceName, scExe, "delete \"" + serviceName + "\"");
+                    waitForServiceDeletion(serviceName, SERVICE_DELETION_MAX_WAIT);
                 }
 
                 /*
                  *  Jump to 6671 and work down for these services, to minimize collision chance
                  *  Reason being that the FEM might compete for port 3000
                  */
-                String cregister = (6671-i).ToString();
+                String backendPort = (6671-i).ToString();
 
                 //Test if the backend is using the port we intended
                 Socket test = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -880,22 +878,22 @@ namespace Configurator
                 }
                 if (serverRunnin)
                 {
-                    stageFailure("Unable to free up port " + cregister + " for " + stopme + "." + Environment.NewLine + MSG_PORT_OCCUPIED);
+                    stageFailure("Unable to free up port " + backendPort + " for " + serviceName + "." + Environment.NewLine + MSG_PORT_OCCUPIED);
                     return;
                 }
 
-                runCmd("Installing " + stopme, RUBY_PATH,
+                runCmd("Installing " + serviceName, RUBY_PATH,
                   MONGREL_RAILS_PATH + " service::install -c \"" + installPath +
-                  "\\rails\" -l \"" + installPath + "\\rails\\log\\mongrel.log\" -a " + ipv4 + " -p " + cregister +
-                  " -P log\\mongrel_" + i.ToString() + ".pid -N \"" + stopme + "\" -D \"" + stopme + "\" -e production");
-                runCmd("Setting automatic startup for " + stopme, scExe, "config \"" + stopme + "\" start= auto");
-                runCmd("Setting login for " + stopme, scExe,
-                  "config \"" + stopme + "\" obj= " + quoteArg(NTDomain.Text + "\\" +
+                  "\\rails\" -l \"" + installPath + "\\rails\\log\\mongrel.log\" -a " + ipv4 + " -p " + backendPort +
+                  " -P log\\mongrel_" + i.ToString() + ".pid -N \"" + serviceName + "\" -D \"" + serviceName + "\" -e production");
+                runCmd("Setting automatic startup for " + serviceName, scExe, "config \"" + serviceName + "\" start= auto");
+                runCmd("Setting login for " + serviceName, scExe,
+                  "config \"" + serviceName + "\" obj= " + quoteArg(NTDomain.Text + "\\" +
                   NTUsername.Text) + " password= " + quoteArg(NTPassword.Text));
-                runCmd("Starting " + stopme, scExe, "start \"ElteVia DSS Backend " + i.ToString() + "\"");
+                runCmd("Starting " + serviceName, scExe, "start \"ElteVia DSS Backend " + i.ToString() + "\"");
             }
 
-            int cfinal = UseHTTP.Checked ? int.Parse(HTTPPort.Text) : int.Parse(HTTPSPort.Text);
+            int apachePort = UseHTTP.Checked ? int.Parse(HTTPPort.Text) : int.Parse(HTTPSPort.Text);
 
             //Create the Apache service
 
@@ -910,16 +908,16 @@ namespace Configurator
             * Asserts that webUI is port is free.  For apache, it would fail later but murkily
             */
             serverRunnin = false;
-            Socket test2 = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            Socket apacheTest = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
-                test2.Connect(ipv4, cfinal);
-                serverRunnin = test2.Connected;
-                test2.Disconnect(true);
+                apacheTest.Connect(ipv4, apachePort);
+                serverRunnin = apacheTest.Connected;
+                apacheTest.Disconnect(true);
             }
             catch (SocketException)
             {
-                serverRunnin = test2.Connected;
+                serverRunnin = apacheTest.Connected;
             }
             catch (Exception ex)
             {
@@ -928,7 +926,7 @@ namespace Configurator
             }
             if (serverRunnin)
             {
-                stageFailure("Unable to free up port " + cfinal + " for Apache." + Environment.NewLine + MSG_PORT_OCCUPIED);
+                stageFailure("Unable to free up port " + apachePort + " for Apache." + Environment.NewLine + MSG_PORT_OCCUPIED);
                 return;
             }
 
@@ -958,15 +956,15 @@ namespace Configurator
             {
                 logger.log(logLvls.Debug, "Connecting to Apache");
                 ServicesProgress.AppendText("Connecting to Apache...");
-                test2.Connect(ipv4, cfinal);
-                serverRunnin = test2.Connected;
-                test2.Disconnect(true);
+                apacheTest.Connect(ipv4, apachePort);
+                serverRunnin = apacheTest.Connected;
+                apacheTest.Disconnect(true);
                 ServicesProgress.AppendText("done" + Environment.NewLine);
             }
             catch (Exception ex)
             {
                 ServicesProgress.AppendText("failed!" + Environment.NewLine);
-                portApache = cfinal.ToString();
+                portApache = apachePort.ToString();
                 failErrs.Add(ex.Message);
             }
 
@@ -974,16 +972,16 @@ namespace Configurator
             for (int i = 0; i < Program.NUM_MONGREL_THREADS; i++)
             {
                 string name = "ElteVia DSS Backend " + i;
-                String cregister = (6671-i).ToString();
+                String backendPort = (6671-i).ToString();
 
-                Socket miTest = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                Socket backendTest = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 try
                 {
                     logger.log(logLvls.Debug, "Connecting to " + name);
                     ServicesProgress.AppendText("Connecting to " + name + "...");
-                    miTest.Connect(ipv4, 6671-i);
-                    serverRunnin = miTest.Connected;
-                    miTest.Disconnect(true);
+                    backendTest.Connect(ipv4, 6671-i);
+                    serverRunnin = backendTest.Connected;
+                    backendTest.Disconnect(true);
                     ServicesProgress.AppendText("done" + Environment.NewLine);
                 }
                 catch (Exception ex)
@@ -991,7 +989,7 @@ namespace Configurator
                     ServicesProgress.AppendText("failed!" + Environment.NewLine);
 
                     if (portBEs.Length > 0) { portBEs += ", "; }
-                    portBEs += cregister;
+                    portBEs += backendPort;
 
                     if (failBEs.Length > 0) { failBEs += ", "; }
                     failBEs += i;

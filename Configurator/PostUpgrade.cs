@@ -121,9 +121,9 @@ namespace Configurator
 
             logger.log(logLvls.Info, "Examining new product version");
 
-            string dummy;
-            if (getVersionTxt(out newVersion, out dummy) != 0)
-                return abortScript("Could not determine new product version from the file " + dummy);
+            string versionPath;
+            if (getVersionTxt(out newVersion, out versionPath) != 0)
+                return abortScript("Could not determine new product version from the file " + versionPath);
 
             #endregion
 
@@ -417,7 +417,7 @@ namespace Configurator
             // recreate the backend services
 
             string hostname = "127.0.0.1";
-            bool connetionRefused = false;
+            bool portInUse = false;
 
             for (int i = 0; i < Program.NUM_MONGREL_THREADS; i++)
             {
@@ -441,13 +441,13 @@ namespace Configurator
                 try
                 {
                     server.Connect(hostname, 6671 - i);
-                    connetionRefused = server.Connected;
+                    portInUse = server.Connected;
                     server.Disconnect(true);
                 }
                 catch (SocketException)
                 {
                     // Connection refused is the error code we are looking for.
-                    connetionRefused = server.Connected;
+                    portInUse = server.Connected;
                 }
                 catch (Exception e)
                 {
@@ -456,7 +456,7 @@ namespace Configurator
 
                 }
 
-                if (connetionRefused) return abortScript("Unable to free up port " +
+                if (portInUse) return abortScript("Unable to free up port " +
                     port + " for service \"ElteVia DSS Backend " + i + "\".  " +
                     "Please ensure this port is available for ElteVia DSS backend services.");
             }
@@ -502,7 +502,7 @@ namespace Configurator
             #region check apache & backend serice status
 
             int port_apache = int.Parse(textSubs.UseSSL ? textSubs.HTTPSPort : textSubs.HTTPPort);
-            string port_execution = port_apache.ToString();
+            string port_backend = port_apache.ToString();
 
             Socket apache = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -510,8 +510,8 @@ namespace Configurator
             runCmd("Starting Apache service", httpdExe, "-k start -n \"" + APACHE_SVC + "\"");
 
             string e_backends = "";
-            string e_apache = "";
-            string port_apache_stupid_message = "";
+            string e_backend_ports = "";
+            string e_apache_port = "";
             List<string> messages = new List<string>();
 
             // test for apache
@@ -519,34 +519,34 @@ namespace Configurator
             {
                 logger.log(logLvls.Info, "Connecting to Apache");
                 apache.Connect(hostname, port_apache);
-                connetionRefused = apache.Connected;
+                portInUse = apache.Connected;
                 apache.Disconnect(true);
             }
             catch (Exception e)
             {
                 logger.log(logLvls.Warn, "Connecting to Apache failed!"+Environment.NewLine);
-                port_apache_stupid_message += port_apache;
+                e_apache_port += port_apache;
                 messages.Add(e.Message);
             }
 
             for (int i = 0; i < Program.NUM_MONGREL_THREADS; i++)
             {
                 string svcName = "ElteVia DSS Backend " + i.ToString();
-                port_execution = (6671 - i).ToString();
+                port_backend = (6671 - i).ToString();
 
                 Socket server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 try
                 {
                     logger.log(logLvls.Info, "Connecting to " + svcName);
                     server.Connect(hostname, 6671 - i);
-                    connetionRefused = server.Connected;
+                    portInUse = server.Connected;
                     server.Disconnect(true);
                 }
                 catch (Exception e)
                 {
-                    logger.log(logLvls.Warn, "Unable to connect to port " + port_execution + " for " + svcName + ".\nThe error was:\n" + e.Message);
-                    if (e_apache.Length > 0) e_apache += ", ";
-                    e_apache+=port_execution; 
+                    logger.log(logLvls.Warn, "Unable to connect to port " + port_backend + " for " + svcName + ".\nThe error was:\n" + e.Message);
+                    if (e_backend_ports.Length > 0) e_backend_ports += ", ";
+                    e_backend_ports+=port_backend; 
                     if (e_backends.Length > 0) e_backends += ", ";
                     e_backends+=i;
                     messages.Add(e.Message);
@@ -597,7 +597,7 @@ namespace Configurator
                 int rtn = runCmd(null, cmd, args, true, out stdout2, out stderr2);
                 if (rtn == 0 && stdout2 != null)
                 {
-                    if (stdout2.Contains("ElteVia DSS Cron"))
+                    if (stdout2.Contains(CRON_TASK))
                     {
                         if (oldVersion.StartsWith("1.0") || oldVersion.StartsWith("1.1"))
                             cronErroredAlter = alterCron12(cmd, out stdout2, out stderr2);
@@ -638,21 +638,21 @@ namespace Configurator
 
             maxProgress();
 
-            if (messages.Count != 0 || port_apache_stupid_message.Length != 0 || e_backends.Length != 0)
+            if (messages.Count != 0 || e_apache_port.Length != 0 || e_backends.Length != 0)
             {
-                string newline= Environment.NewLine;
+                string details= Environment.NewLine;
 
-                if (port_apache_stupid_message.Length != 0) newline += "Unable to connect to port " + port_apache_stupid_message + " for Apache." + Environment.NewLine;
-                if (e_backends.Length != 0) newline += "Unable to connect to ports " +
-                    e_apache + " for backend services " + e_backends + "." + Environment.NewLine;
-                newline += "The error was:" + Environment.NewLine;
-                foreach (string m in messages) newline += m + Environment.NewLine;
+                if (e_apache_port.Length != 0) details += "Unable to connect to port " + e_apache_port + " for Apache." + Environment.NewLine;
+                if (e_backends.Length != 0) details += "Unable to connect to ports " +
+                    e_backend_ports + " for backend services " + e_backends + "." + Environment.NewLine;
+                details += "The error was:" + Environment.NewLine;
+                foreach (string m in messages) details += m + Environment.NewLine;
 
 
                 // some messages had problems
-                logger.log(logLvls.Warn, UPGRADE_SUCCESS+newVersion+UPGRADE_SUCCESS2+newline);
+                logger.log(logLvls.Warn, UPGRADE_SUCCESS+newVersion+UPGRADE_SUCCESS2+details);
                 logger.log(logLvls.Warn, @"Upgrade Complete, system offline");
-                MessageBox.Show(UPGRADE_SUCCESS + newVersion + UPGRADE_SUCCESS2 + newline, "Upgrade Complete",
+                MessageBox.Show(UPGRADE_SUCCESS + newVersion + UPGRADE_SUCCESS2 + details, "Upgrade Complete",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             else
@@ -686,7 +686,7 @@ namespace Configurator
         private bool alterCron12(string cmd, out string outstr, out string errstr)
         {
             string cronScript = Util.buildCronScriptRunner(rubyExe, railsroot, @"lib\cron_dynamic.rb");
-            string cronAlterArgs = "/change /tn \"ElteVia DSS Cron\" /tr "+cronScript+" /RU \"" + NTDomain + "\\" + NTUser + "\" /RP " + NTPassword;
+            string cronAlterArgs = "/change /tn \"" + CRON_TASK + "\" /tr "+cronScript+" /RU \"" + NTDomain + "\\" + NTUser + "\" /RP " + NTPassword;
             int rtn = runCmd("Silencing database import scheduled task", cmd, cronAlterArgs, out outstr, out errstr);
             if (rtn == 0)
             { // success, so rm old cron script

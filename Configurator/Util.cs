@@ -165,7 +165,6 @@ namespace Configurator
             info.WorkingDirectory = workdir;
             info.ErrorDialog = false;
 
-            proc = new Process();
             proc.StartInfo = info;
 
             proc.Start();
@@ -378,13 +377,13 @@ namespace Configurator
             UInt32 dwBytesNeeded = 0;
 
             IntPtr lpBlob = Marshal.AllocHGlobal(4096);
-            bool flag0200 = QueryServiceConfig(hSvc, lpBlob, 0x1000, out dwBytesNeeded);
+            bool succeeded = QueryServiceConfig(hSvc, lpBlob, 0x1000, out dwBytesNeeded);
 
             QUERY_SERVICE_CONFIG qsc = new QUERY_SERVICE_CONFIG();
             Marshal.PtrToStructure(lpBlob, qsc);
             Marshal.FreeHGlobal(lpBlob);
 
-            flag0200 &= CloseServiceHandle(hSvc);
+            succeeded &= CloseServiceHandle(hSvc);
             return qsc.lpServiceStartName;
         }
 
@@ -411,11 +410,11 @@ namespace Configurator
 
         public static bool dbExists(string dbname, string host, bool sspi, string username, string password)
         {
-            bool tf;
+            bool exists;
             SqlConnection conn = openSqlConnection(host, sspi, username, password);
-            tf = dbExists(conn, dbname);
+            exists = dbExists(conn, dbname);
             conn.Close();
-            return tf;
+            return exists;
         }
 
         public static bool dbExists(SqlConnection conn, String dbname)
@@ -503,20 +502,20 @@ namespace Configurator
 
                 //What RECONFIGURE does => http://msdn.microsoft.com/en-us/library/ms176069.aspx
                 string CHECKSQL = "SELECT name FROM sys.configurations WHERE value != value_in_use " + whereSkipClauses + " ORDER BY name";
-                SqlCommand sqlcmd4 = new SqlCommand(CHECKSQL, conn);
+                SqlCommand checkCmd = new SqlCommand(CHECKSQL, conn);
                 try
                 {
-                    using (SqlDataReader dr2 = sqlcmd4.ExecuteReader())
+                    using (SqlDataReader dr = checkCmd.ExecuteReader())
                     {
-                        if (dr2.HasRows)
+                        if (dr.HasRows)
                         {
                             err = "There is a pre-existing configuration problem with your SQL Server.  One or more system settings was changed by the database administrator but not commited." +
                                 "Installation cannot be completed until your SQL Server configuration has been commited by issuing the RECONFIGURE command.  Please contact your database administrator for assistance." + Environment.NewLine +
                                 "The uncommited settings are named:";
-                            while (dr2.Read())
+                            while (dr.Read())
                             {
                                 err += Environment.NewLine;
-                                err += dr2.GetString(0); //for the setting whose value is not being used
+                                err += dr.GetString(0); //for the setting whose value is not being used
                             }
 
                             return false;
@@ -741,7 +740,6 @@ namespace Configurator
         public static StreamReader extractResource(string resourceName)
         {
             Assembly a = Assembly.GetExecutingAssembly();
-            string[] lks = a.GetManifestResourceNames();
             Stream stream = a.GetManifestResourceStream(resourceName);
             StreamReader sr = new StreamReader(stream);
 
