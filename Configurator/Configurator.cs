@@ -1179,8 +1179,8 @@ namespace Configurator
         {
             Properties.Settings.Default.DBHost = SAMDBSettings.server;
             string err = null;
-            bool genbackup;
-            if (!Util.testDSSDB(SAMDBSettings, out err, out genbackup, Util.getDBBehavior()))
+            bool exists;
+            if (!Util.testDSSDB(SAMDBSettings, out err, out exists, Util.getDBBehavior()))
             {
                 e.Page = SAMDBSettings;
                 if (err != null)
