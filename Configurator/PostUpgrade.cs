@@ -502,7 +502,7 @@ namespace Configurator
             #region check apache & backend serice status
 
             int port_apache = int.Parse(textSubs.UseSSL ? textSubs.HTTPSPort : textSubs.HTTPPort);
-            string port_backend = port_apache.ToString();
+            string port_backend;
 
             Socket apache = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
