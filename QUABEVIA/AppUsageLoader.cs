@@ -276,6 +276,7 @@ WHERE computer_app_tracking.computer_id = foo.computer_id");
             using (SqlBulkCopy bulkCopy = new SqlBulkCopy(DBConnection))
             {
                 bulkCopy.BulkCopyTimeout = 0;
+                bulkCopy.BatchSize = BatchSize;
                 bulkCopy.DestinationTableName = tableName;
                 bulkCopy.WriteToServer(ds.Tables[0]);
             }

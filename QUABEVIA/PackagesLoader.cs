@@ -58,7 +58,7 @@ namespace QUABEVIA
             string path = System.IO.Path.GetDirectoryName(pkgsFilename);
 
             DropAffectedComputersTable();
-            PopulateAffectedComputersTable(path);
+            PopulateAffectedComputersTable(pkgsComputerIDsFilename, path);
 
             if (moveAndTruncate)
             {
@@ -86,7 +86,7 @@ namespace QUABEVIA
             ExecuteSafe("DROP TABLE " + affectedComputersTable);
         }
 
-        private void PopulateAffectedComputersTable(string path)
+        private void PopulateAffectedComputersTable(string pkgsComputerIDsFilename, string path)
         {
             Execute("CREATE TABLE " + affectedComputersTable + "(computer_id int)");
             DataSet dataset = new DataSet();
@@ -94,11 +94,12 @@ namespace QUABEVIA
                 "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=" +
 			          path + ";Extended Properties='text;HDR=no;FMT=Delimited'");
             OleDbDataAdapter adp = new OleDbDataAdapter(
-                "select * from packages_computer_ids.csv", conn);
+                "select * from " + pkgsComputerIDsFilename, conn);
             adp.Fill(dataset);
             using (SqlBulkCopy cp = new SqlBulkCopy(DBConnection))
             {
                 cp.BulkCopyTimeout = 0;
+                cp.BatchSize = BatchSize;
                 cp.DestinationTableName = affectedComputersTable;
                 cp.WriteToServer(dataset.Tables[0]);
             }
@@ -120,6 +121,7 @@ namespace QUABEVIA
             using (SqlBulkCopy cp = new SqlBulkCopy(DBConnection))
             {
                 cp.BulkCopyTimeout = 0;
+                cp.BatchSize = BatchSize;
                 cp.DestinationTableName = "tmp_unknown_packages";
                 cp.WriteToServer(dataset.Tables[0]);
             }
@@ -190,6 +192,7 @@ WHERE computers_packages.computer_id = foo.computer_id");
             using (SqlBulkCopy cp = new SqlBulkCopy(DBConnection))
             {
                 cp.BulkCopyTimeout = 0;
+                cp.BatchSize = BatchSize;
                 cp.DestinationTableName = "tmp_computers_packages";
                 cp.WriteToServer(dataset.Tables[0]);
             }

@@ -47,6 +47,7 @@ namespace QUABEVIA
 			using( SqlBulkCopy bulk = new SqlBulkCopy(DBConnection) )
 			{
 				bulk.BulkCopyTimeout = 0;        
+				bulk.BatchSize = BatchSize;
 				bulk.DestinationTableName = affectedComputersTable;	        
 				bulk.WriteToServer( myDataSet.Tables[0] );        
 			}
@@ -82,6 +83,7 @@ WHERE computer_properties.computer_id = foo.computer_id
 			using( SqlBulkCopy bulk = new SqlBulkCopy(DBConnection) )
 			{
 				bulk.BulkCopyTimeout = 0;        
+				bulk.BatchSize = BatchSize;
 			    bulk.DestinationTableName = "computer_properties";
 			    bulk.WriteToServer( propsDataSet.Tables[0] );        
 			}

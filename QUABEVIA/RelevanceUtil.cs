@@ -32,7 +32,7 @@ namespace QUABEVIA
             int nextPosition = 0;
             if (dayPosition != -1)
             {
-                seconds = int.Parse(interval.Substring(0, dayPosition)) * (24 * 3600);
+                seconds = long.Parse(interval.Substring(0, dayPosition)) * (24 * 3600);
                 nextPosition = dayPosition + 4;
 
                 //in case there is something nonsense between days and time like "1 day malformed 14:44:55"
@@ -46,7 +46,7 @@ namespace QUABEVIA
                 }
 
                 if (nextPosition >= interval.Length) //no time data after day
-                    return true;
+                    return seconds >= 0;
             }
 
             if (interval[nextPosition] == '-')

@@ -124,8 +124,9 @@ INSERT INTO questionresults (ComputerID, SiteID, AnalysisID, PropertyID, Results
             PackagesWriter pkgs = new PackagesWriter(tmp, map);
             pkgs.Write(1, "Office--|||---14\n", false, 7L);
             pkgs.Finish();
+            File.Move(Path.Combine(tmp, "packages_computer_ids.csv"), Path.Combine(tmp, "ids.csv"));
             using (SqlConnection conn = StandIn.Open(db))
-                new PackagesLoader(conn).Load(Path.Combine(tmp, "packages.csv"), Path.Combine(tmp, "packages_computer_ids.csv"), Path.Combine(tmp, "unknown_packages.csv"), true);
+                new PackagesLoader(conn).Load(Path.Combine(tmp, "packages.csv"), Path.Combine(tmp, "ids.csv"), Path.Combine(tmp, "unknown_packages.csv"), true);
             Assert.Equal(new[] { "1|" + Etl.Office, "2|" + other }, Etl.Rows(db, "SELECT computer_id, package_id FROM computers_packages ORDER BY computer_id"));
             Assert.Equal(0, (int)StandIn.Scalar(db, "SELECT count(*) FROM sysobjects WHERE name LIKE 'tmp%'"));
         }

@@ -93,6 +93,9 @@ namespace QUABEVIA.Tests
             Assert.Equal(2 * 86400 + 10, seconds);
             Assert.True(RelevanceUtil.ParseInterval("3 days", out seconds));
             Assert.Equal(3 * 86400, seconds);
+            Assert.True(RelevanceUtil.ParseInterval("30000 days", out seconds));
+            Assert.Equal(30000L * 86400, seconds);
+            Assert.False(RelevanceUtil.ParseInterval("-3 days", out seconds));
             Assert.False(RelevanceUtil.ParseInterval("-00:00:05", out seconds));
             Assert.False(RelevanceUtil.ParseInterval("1 day -00:00:05", out seconds));
         }
