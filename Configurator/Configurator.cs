@@ -38,8 +38,8 @@ namespace Configurator
         private WindowsImpersonationContext impersonationContext;
         private string system32Directory;
         private string scExe;
-        private string winUser;
-        private string winDomain;
+        private string winUser = System.Environment.UserName;
+        private string winDomain = System.Environment.UserDomainName;
         private bool useImpersonation;
         private Splash sp;
         public bool savesettings;
@@ -525,6 +525,10 @@ namespace Configurator
                 stageFailure(e.Message);
                 return !serverRunnin;
             }
+            finally
+            {
+                test.Close();
+            }
             return !serverRunnin;
         }
 
@@ -580,7 +584,7 @@ namespace Configurator
         }
 
         //quotes a value as a single command line argument
-        private static string quoteArg(string arg)
+        internal static string quoteArg(string arg)
         {
             StringBuilder sb = new StringBuilder("\"");
             int slashes = 0;
@@ -876,6 +880,10 @@ namespace Configurator
 
                     return;
                 }
+                finally
+                {
+                    test.Close();
+                }
                 if (serverRunnin)
                 {
                     stageFailure("Unable to free up port " + backendPort + " for " + serviceName + "." + Environment.NewLine + MSG_PORT_OCCUPIED);
@@ -921,11 +929,13 @@ namespace Configurator
             }
             catch (Exception ex)
             {
+                apacheTest.Close();
                 stageFailure(ex.Message);
                 return;
             }
             if (serverRunnin)
             {
+                apacheTest.Close();
                 stageFailure("Unable to free up port " + apachePort + " for Apache." + Environment.NewLine + MSG_PORT_OCCUPIED);
                 return;
             }
@@ -967,6 +977,10 @@ namespace Configurator
                 portApache = apachePort.ToString();
                 failErrs.Add(ex.Message);
             }
+            finally
+            {
+                apacheTest.Close();
+            }
 
             //check to make sure the backend services are up and running properly
             for (int i = 0; i < Program.NUM_MONGREL_THREADS; i++)
@@ -995,6 +1009,10 @@ namespace Configurator
                     failBEs += i;
 
                     failErrs.Add(ex.Message);
+                }
+                finally
+                {
+                    backendTest.Close();
                 }
             }
             ServicesProgress.AppendText("*** Finished Verifying Services***" + Environment.NewLine);
@@ -1045,8 +1063,8 @@ namespace Configurator
             {
                 try
                 {
-                    StreamReader versionFile = new StreamReader(path);
-                    version = versionFile.ReadLine();
+                    using (StreamReader versionFile = new StreamReader(path))
+                        version = versionFile.ReadLine();
                 }
                 catch (Exception)
                 {
@@ -1127,9 +1145,16 @@ namespace Configurator
 
         private void SrvSettings_CloseFromNext(object sender, Gui.Wizard.PageEventArgs e)
         {
+            int port;
             if (UseHTTP.Checked)
             {
-                if (Properties.Settings.Default.StopIfPortUsed && !portAvailable(int.Parse(HTTPPort.Text)))
+                if (!int.TryParse(HTTPPort.Text, out port))
+                {
+                    System.Windows.Forms.MessageBox.Show("Port " + HTTPPort.Text + " is not a number!");
+                    e.Page = ServiceSettings;
+                    return;
+                }
+                if (Properties.Settings.Default.StopIfPortUsed && !portAvailable(port))
                 {
                     System.Windows.Forms.MessageBox.Show("Port " + HTTPPort.Text + " is in use!");
                     e.Page = ServiceSettings;
@@ -1144,7 +1169,13 @@ namespace Configurator
                     e.Page = ServiceSettings;
                     return;
                 }
-                if (Properties.Settings.Default.StopIfPortUsed && !portAvailable(int.Parse(HTTPSPort.Text)))
+                if (!int.TryParse(HTTPSPort.Text, out port))
+                {
+                    System.Windows.Forms.MessageBox.Show("Port " + HTTPSPort.Text + " is not a number!");
+                    e.Page = ServiceSettings;
+                    return;
+                }
+                if (Properties.Settings.Default.StopIfPortUsed && !portAvailable(port))
                 {
                     System.Windows.Forms.MessageBox.Show("Port " + HTTPSPort.Text + " is in use!");
                     e.Page = ServiceSettings;
@@ -1218,6 +1249,7 @@ namespace Configurator
             }
             try
             {
+                if (sqlConn != null) sqlConn.Close();
                 regKey.Close();
                 logger.Dispose();
                 Util.endImpersonation(ref impersonationToken, ref impersonationContext);

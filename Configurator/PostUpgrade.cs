@@ -49,6 +49,7 @@ namespace Configurator
         private string httpdExe;
         private string scExe;
         private string mongrelRails;
+        private SqlConnection dbc;
 
         #endregion member variables
 
@@ -186,7 +187,7 @@ namespace Configurator
 
             logger.log(logLvls.Info, "Connecting to database");
 
-            SqlConnection dbc = null;
+            dbc = null;
             try
             {
                 dbc = Util.openSqlConnection(textSubs.DBHost, textSubs.UseNTAuth, textSubs.DBUsername,
@@ -455,6 +456,10 @@ namespace Configurator
                         port + ".  The underlying exception was:" + Environment.NewLine + e.Message);
 
                 }
+                finally
+                {
+                    server.Close();
+                }
 
                 if (portInUse) return abortScript("Unable to free up port " +
                     port + " for service \"ElteVia DSS Backend " + i + "\".  " +
@@ -486,13 +491,13 @@ namespace Configurator
                     rubyExe,
                     mongrelRails + " service::install -c \"" + railsroot + "\" -l \"" + railsroot + "\\log\\mongrel.log\" " +
                     "-a " + hostname + " -p " + port + " -P log\\mongrel_" + i.ToString() + ".pid -N \"" + svcName +
-                    "\" -N \"" + svcName + "\" -e production", true, out stdout, out stderr);
+                    "\" -D \"" + svcName + "\" -e production", true, out stdout, out stderr);
 
                 runCmd("Setting automatic startup for "+svcName, system32Directory + @"\sc.exe",
                     "config \"" + svcName + "\" start= auto", true, out stdout, out stderr);
 
                 runCmd("Setting login for "+svcName, system32Directory + @"\sc.exe",
-                    "config \"" + svcName + "\" obj= \"" + NTDomain + @"\" + NTUser + "\" password= " + NTPassword,
+                    "config \"" + svcName + "\" obj= \"" + NTDomain + @"\" + NTUser + "\" password= " + Configurator.quoteArg(NTPassword),
                     true, out stdout, out stderr);
 
                 // finally start it up
@@ -528,6 +533,10 @@ namespace Configurator
                 e_apache_port += port_apache;
                 messages.Add(e.Message);
             }
+            finally
+            {
+                apache.Close();
+            }
 
             for (int i = 0; i < Program.NUM_MONGREL_THREADS; i++)
             {
@@ -550,6 +559,10 @@ namespace Configurator
                     if (e_backends.Length > 0) e_backends += ", ";
                     e_backends+=i;
                     messages.Add(e.Message);
+                }
+                finally
+                {
+                    server.Close();
                 }
             }
 
@@ -686,7 +699,7 @@ namespace Configurator
         private bool alterCron12(string cmd, out string outstr, out string errstr)
         {
             string cronScript = Util.buildCronScriptRunner(rubyExe, railsroot, @"lib\cron_dynamic.rb");
-            string cronAlterArgs = "/change /tn \"" + CRON_TASK + "\" /tr "+cronScript+" /RU \"" + NTDomain + "\\" + NTUser + "\" /RP " + NTPassword;
+            string cronAlterArgs = "/change /tn \"" + CRON_TASK + "\" /tr "+cronScript+" /RU \"" + NTDomain + "\\" + NTUser + "\" /RP " + Configurator.quoteArg(NTPassword);
             int rtn = runCmd("Silencing database import scheduled task", cmd, cronAlterArgs, out outstr, out errstr);
             if (rtn == 0)
             { // success, so rm old cron script
@@ -786,6 +799,7 @@ namespace Configurator
             {
                 components.Dispose();
             }
+            if (dbc != null) dbc.Close();
             base.Dispose(disposing);
         }
 

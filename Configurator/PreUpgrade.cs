@@ -276,6 +276,12 @@ namespace Configurator
 
         #endregion
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) animationTimer.Dispose();
+            base.Dispose(disposing);
+        }
+
         private void InitializeComponent()
         {
             this.progressBar = new System.Windows.Forms.ProgressBar();

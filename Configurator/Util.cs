@@ -224,11 +224,10 @@ namespace Configurator
         public static bool beginImpersonation(string name, string domain, string password, out IntPtr tokenHandle, out WindowsImpersonationContext impersonatedUser, out string error)
         {
             error = "";
+            tokenHandle = IntPtr.Zero;
 
             try
             {
-                tokenHandle = IntPtr.Zero;
-
                 bool returnValue = LogonUser(
                     name,
                     domain,
@@ -248,6 +247,7 @@ namespace Configurator
             }
             catch (Exception e)
             {
+                if (tokenHandle != IntPtr.Zero) CloseHandle(tokenHandle);
                 tokenHandle = IntPtr.Zero;
                 impersonatedUser = null;
                 error = e.Message;
@@ -325,6 +325,7 @@ namespace Configurator
                 winErrorCode = LsaNtStatusToWinError((long)res2);
                 LsaClose(lsaHandle);
             }
+            Marshal.FreeHGlobal(ur[0].Buffer);
             return winErrorCode;
         }
 
@@ -372,6 +373,7 @@ namespace Configurator
             IntPtr hSvc = OpenService(hSCM, serviceName, SERVICE_QUERY_CONFIG);
             if (hSvc == IntPtr.Zero)
             {
+                CloseServiceHandle(hSCM);
                 throw new ExternalException("Error OpenService\n");
             }
             UInt32 dwBytesNeeded = 0;
@@ -384,6 +386,7 @@ namespace Configurator
             Marshal.FreeHGlobal(lpBlob);
 
             succeeded &= CloseServiceHandle(hSvc);
+            succeeded &= CloseServiceHandle(hSCM);
             return qsc.lpServiceStartName;
         }
 
@@ -399,7 +402,7 @@ namespace Configurator
         {
             err = null;
             SqlCommand cmd = new SqlCommand("select top 1 * from " + tablename, conn);
-            try { cmd.ExecuteReader(); }
+            try { cmd.ExecuteReader().Close(); }
             catch (Exception e)
             {
                 err = e.Message;
@@ -459,9 +462,11 @@ namespace Configurator
             if (!tableExists(conn, "users", out t_err))
             {
                 err = "Unable to use database " + sender.database + ".  Ensure that it is a Taltavel Endpoint Manager Web Reports database and that you have permission to read it.  The error was: " + Environment.NewLine + t_err;
+                conn.Close();
                 return false;
             }
 
+            conn.Close();
             return true;
         }
 
@@ -518,6 +523,7 @@ namespace Configurator
                                 err += dr.GetString(0); //for the setting whose value is not being used
                             }
 
+                            conn.Close();
                             return false;
                         }
                     }
@@ -525,6 +531,7 @@ namespace Configurator
                 catch (Exception e)
                 {
                     err = e.Message;
+                    conn.Close();
                     return false;
                 }
             }
@@ -557,7 +564,7 @@ namespace Configurator
             }
 
             //test connection to usage reporting DB
-            SqlConnection conn;
+            SqlConnection conn = null;
             try
             {
                 conn = Util.openSqlConnection(sender.server, sender.sspi, sender.username, sender.password, useMaster ? "master" : sender.database);
@@ -577,6 +584,7 @@ namespace Configurator
                             sender.ServerComboBox.Text = sender.server + "\\" + instance;
                             err = "The specified SQL server is a named instance but you did not specify the instance name.  The instance name " + instance + " has been added for you." + Environment.NewLine +
                                 "Please review your settings and click 'Next' if they are correct.";
+                            conn.Close();
                             return false;
                         }
                     }
@@ -585,6 +593,7 @@ namespace Configurator
             catch (Exception e)
             {
                 err = e.Message;
+                if (conn != null) conn.Close();
                 return false;
             }
             conn.Close();
@@ -619,6 +628,7 @@ namespace Configurator
             }
 
             errmsg = null;
+            conn.Close();
 
             return true;
         }
@@ -726,6 +736,7 @@ namespace Configurator
         {
             StreamReader sr = extractResource(resourceName);
             string sql = sr.ReadToEnd();
+            sr.Close();
 
             string filepath = Path.GetTempFileName();
             FileStream fs = new FileStream(filepath, FileMode.Create, FileAccess.Write);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace Configurator.Tests
@@ -20,6 +21,7 @@ namespace Configurator.Tests
                 Assert.Equal(2, form.result);
                 Assert.True(dialogs.Shown("Upgrade Failed!"));
                 form.Close();
+                Assert.False(((System.Windows.Forms.Timer)typeof(PreUpgrade).GetField("animationTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Enabled);
             }
             string log = File.ReadAllText(Path.Combine(Host.InstallPath + "\\rails\\log", "PostUpgrade.log"));
             Assert.Contains("Examining new product version", log);

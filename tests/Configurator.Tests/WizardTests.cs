@@ -31,6 +31,12 @@ namespace Configurator.Tests
 
                 wizard.Back();
                 Assert.Equal("Begin", wizard.Page.Name);
+
+                // A port that is not a number keeps the service settings page.
+                form.Controls.Find("HTTPPort", true)[0].Text = "eighty";
+                PageEventArgs next = new PageEventArgs(0, wizard.Pages);
+                typeof(Configurator).GetMethod("SrvSettings_CloseFromNext", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, next });
+                Assert.Equal("ServiceSettings", next.Page.Name);
                 form.Close();
             }
             Assert.True(File.Exists(log));
