@@ -347,11 +347,11 @@ namespace Configurator
             {
                 if (Properties.Settings.Default.NTDomain.Length <= 0)
                 {
-                    this.NTDomain.Text = this.winDomain = System.Environment.UserDomainName;
+                    this.NTDomain.Text = this.winDomain;
                 }
                 if (Properties.Settings.Default.NTUsername.Length <= 0)
                 {
-                    this.NTUsername.Text = this.winUser = System.Environment.UserName;
+                    this.NTUsername.Text = this.winUser;
                 }
                 setDefaultUser = true;
             }
